@@ -1,0 +1,10 @@
+namespace PyRevitMcpConfigurator;
+
+/// <summary>
+/// Which Claude client a registration targets.
+/// </summary>
+internal enum ClaudeKind
+{
+    Desktop,
+    Code,
+}
