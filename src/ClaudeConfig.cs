@@ -137,6 +137,6 @@ internal static class ClaudeConfig
         // with doubled backslashes.
         string serialized = value?.ToJsonString() ?? string.Empty;
         return serialized.Contains("mcp-server-for-revit-python", StringComparison.OrdinalIgnoreCase)
-               || serialized.Contains(@"pyRevit\Extensions", StringComparison.OrdinalIgnoreCase);
+               || serialized.Contains(@"pyRevit\\Extensions", StringComparison.OrdinalIgnoreCase);
     }
 }

@@ -3,12 +3,6 @@ using System.IO;
 
 namespace PyRevitMcpConfigurator;
 
-public enum ClaudeKind
-{
-    Desktop,
-    Code,
-}
-
 /// <summary>A Claude config file that exists, or could be created.</summary>
 internal sealed record ClaudeConfigFile(string Path, ClaudeKind Kind, string Source)
 {

@@ -375,7 +375,7 @@ namespace PyRevitMcpConfigurator {
                 return new List<ClaudeConfigFile> { new ClaudeConfigFile(full, kind, "--config") };
             }
 
-            var all = ConfigLocator.Discover(includeCode: true);
+            var all = ConfigLocator.Discover();
             var filtered = options.Target switch {
                 "desktop" => all.Where(f => f.Kind == ClaudeKind.Desktop).ToList(),
                 "code" => all.Where(f => f.Kind == ClaudeKind.Code).ToList(),
@@ -402,7 +402,7 @@ namespace PyRevitMcpConfigurator {
 
         static void ListConfigs() {
             Ui.Step("Claude config files found");
-            var files = ConfigLocator.Discover(includeCode: true);
+            var files = ConfigLocator.Discover();
             if (files.Count == 0) {
                 Ui.Warn("none found. Start Claude once so it writes a config, then re-run.");
                 Ui.Info("the default Claude Desktop path would be " + ConfigLocator.DesktopDefault);
