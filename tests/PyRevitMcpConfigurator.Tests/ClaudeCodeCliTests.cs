@@ -10,10 +10,10 @@ public class ClaudeCodeCliTests
     public void WhenTheCliDeclinesTheNameClaudeJsonIsWrittenDirectly()
     {
         using var runner = new ProgramRunner();
-        var claude = (System.Environment.GetEnvironmentVariable("PATH") ?? "").Split(':')
+        var cliDir = (System.Environment.GetEnvironmentVariable("PATH") ?? "").Split(':')
             .FirstOrDefault(dir => dir.Length > 0 && File.Exists(Path.Combine(dir, "claude")));
-        Assert.True(claude != null, "the claude CLI is not on PATH (npm install -g @anthropic-ai/claude-code@2.1.328)");
-        runner.Environment["PATH"] = claude + ":/usr/bin:/bin";
+        Assert.True(cliDir != null, "the claude CLI is not on PATH (npm install -g @anthropic-ai/claude-code@2.1.328)");
+        runner.Environment["PATH"] = cliDir + ":/usr/bin:/bin";
         var config = runner.Write(".claude.json", """
             {"mcpServers": {"pyrevit-old": {"command": "uv", "args": ["run", "old/main.py"]}}}
             """);
