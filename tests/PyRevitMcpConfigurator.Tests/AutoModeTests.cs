@@ -16,6 +16,6 @@ public class AutoModeTests
 
         Assert.Contains("auto mode on", output);
         Assert.Contains("confirmed.", output);
-        Assert.EndsWith(" " + mainPy, ClaudeConfigTests.Entry(runner.In(".config/Claude/claude_desktop_config.json")));
+        Assert.EndsWith(" " + mainPy, ClaudeConfigTests.Entry(runner.In(ClaudeConfigTests.DesktopConfig)));
     }
 }

@@ -6,7 +6,7 @@ namespace PyRevitMcpConfigurator.Tests;
 /// <summary>Finding the Claude configs (--where) and writing "Revit Connector" into them.</summary>
 public class ClaudeConfigTests
 {
-    private const string DesktopConfig = ".config/Claude/claude_desktop_config.json";
+    internal const string DesktopConfig = ".config/Claude/claude_desktop_config.json";
 
     private const string StaleConfig = """
         {"mcpServers": {

@@ -16,7 +16,7 @@ public class ExtensionTests
         var (_, output) = runner.Run("", "--yes", "--no-routes", "--no-claude-cli");
 
         Assert.Contains($"found ({mainPy})", output);
-        Assert.EndsWith(" " + mainPy, ClaudeConfigTests.Entry(runner.In(".config/Claude/claude_desktop_config.json")));
+        Assert.EndsWith(" " + mainPy, ClaudeConfigTests.Entry(runner.In(ClaudeConfigTests.DesktopConfig)));
     }
 
     [Fact]
@@ -41,7 +41,7 @@ public class ExtensionTests
         Assert.Equal("print('revit')\n", File.ReadAllText(cloned));
         Assert.Contains($"found ({cloned})", updated);
         Assert.Contains("[ok]   up to date", updated);
-        Assert.EndsWith(" " + cloned, ClaudeConfigTests.Entry(runner.In(".config/Claude/claude_desktop_config.json")));
+        Assert.EndsWith(" " + cloned, ClaudeConfigTests.Entry(runner.In(ClaudeConfigTests.DesktopConfig)));
     }
 
     [Fact]
