@@ -33,10 +33,19 @@ public class ExtensionTests
         runner.Environment["GIT_CONFIG_KEY_0"] = $"url.file://{repo}.insteadOf";
         runner.Environment["GIT_CONFIG_VALUE_0"] = RepositoryUrl;
         var cloned = runner.In(".config/pyRevit/Extensions/mcp-server-for-revit-python.extension/main.py");
+        // The first run has no git on PATH, only the stand-ins and the tools they use, so winget
+        // installs Git before the clone.
+        var tools = Directory.CreateDirectory(runner.In("tools")).FullName;
+        foreach (var tool in new[] { "bash", "sh", "dirname", "readlink", "cp", "mkdir", "cat", "tr", "ln" })
+            File.CreateSymbolicLink(Path.Combine(tools, tool), "/usr/bin/" + tool);
+        runner.Environment["PATH"] = $"{ProgramRunner.Stubs}:{runner.In(".local/bin")}:{tools}";
 
-        var (_, installed) = runner.Run("", "--yes", "--install-extension", "--no-routes", "--no-claude-cli");
+        var (_, installed) = runner.Run("", "--yes", "--install-extension", "--no-install-uv", "--no-routes", "--no-claude-cli");
+        runner.Environment["PATH"] = "/usr/bin:/bin";
         var (_, updated) = runner.Run("", "--yes", "--update-extension", "--no-routes", "--no-claude-cli");
 
+        Assert.Contains("Git is missing and is needed for that", installed);
+        Assert.True(File.Exists(runner.In(".local/bin/git")));
         Assert.Contains($"installed ({cloned})", installed);
         Assert.Equal("print('revit')\n", File.ReadAllText(cloned));
         Assert.Contains($"found ({cloned})", updated);
