@@ -52,10 +52,10 @@ internal static class ClaudeApp
                 return null;
             }
 
-            // Picks by ordinal string order, so "app-0.10" sorts before "app-0.9". The first
-            // folder in that order that has a claude.exe wins.
+            // Picks the highest version, so "app-0.10" ranks above "app-0.9"; a name that is not a
+            // version ranks lowest. The first folder in that order that has a claude.exe wins.
             return Directory.EnumerateDirectories(root, "app-*")
-                .OrderByDescending(d => d)
+                .OrderByDescending(d => Version.TryParse(Path.GetFileName(d)["app-".Length..], out var version) ? version : new Version())
                 .Select(d => Path.Combine(d, "claude.exe"))
                 .FirstOrDefault(File.Exists);
         }

@@ -113,8 +113,11 @@ internal static class ConfigLocator
     /// </summary>
     private static IEnumerable<string> RunningUserDataDirs()
     {
-        // No Claude Desktop, nothing to ask.
-        if (!SafeProcesses("Claude").Any()) yield break;
+        // No Claude Desktop, nothing to ask. The processes are only counted, so they are disposed
+        // at once.
+        var desktop = SafeProcesses("Claude").ToList();
+        desktop.ForEach(process => process.Dispose());
+        if (desktop.Count == 0) yield break;
 
         foreach (var commandLine in ClaudeCommandLines())
         {
