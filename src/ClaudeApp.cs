@@ -344,13 +344,13 @@ internal static class ClaudeCli
 
         // An existing "Revit Connector" is removed first, since add-json fails when the name is
         // already taken.
-        string? ours = replaced.FirstOrDefault(n => n.Equals("Revit Connector", StringComparison.OrdinalIgnoreCase));
+        string? ours = replaced.FirstOrDefault(n => n.Equals(Options.ServerName, StringComparison.OrdinalIgnoreCase));
         if (ours is not null)
         {
             Remove(ours, out _);
         }
 
-        if (!AddJson("Revit Connector", ClaudeConfig.BuildServerEntry(mainPy), out error))
+        if (!AddJson(Options.ServerName, ClaudeConfig.BuildServerEntry(mainPy), out error))
         {
             if (ours is not null)
             {
@@ -379,7 +379,7 @@ internal static class ClaudeCli
     }
 
     private static bool IsPyRevitServer(string name, string details) =>
-        name.Equals("Revit Connector", StringComparison.OrdinalIgnoreCase)
+        name.Equals(Options.ServerName, StringComparison.OrdinalIgnoreCase)
         || name.Contains("pyrevit", StringComparison.OrdinalIgnoreCase)
         || details.Contains("mcp-server-for-revit-python", StringComparison.OrdinalIgnoreCase);
 

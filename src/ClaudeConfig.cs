@@ -87,7 +87,7 @@ internal static class ClaudeConfig
 
         // Added last, so the entry always ends up present with the current path, even if one under
         // this name was just removed.
-        servers["Revit Connector"] = BuildServerEntry(mainPyPath);
+        servers[Options.ServerName] = BuildServerEntry(mainPyPath);
 
         string? backupPath = null;
         if (!dryRun)
@@ -123,7 +123,7 @@ internal static class ClaudeConfig
 
     private static bool IsPyRevitServer(string key, JsonNode? value)
     {
-        if (key.Equals("Revit Connector", StringComparison.OrdinalIgnoreCase))
+        if (key.Equals(Options.ServerName, StringComparison.OrdinalIgnoreCase))
         {
             return true;
         }

@@ -42,10 +42,9 @@ namespace PyRevitMcpConfigurator {
                                    options["install-uv"], options.DryRun)) {
                     Console.WriteLine();
                     if (UvInstaller.Install(out uvPath, out string uvOut)) Ui.Ok("installed (" + uvPath + ")");
-                    else warnings.Add("Could not install uv: " + uvOut +
-                                      " Install it with:  powershell -c \"irm https://astral.sh/uv/install.ps1 | iex\"  (or: winget install --id astral-sh.uv -e)");
+                    else warnings.Add("Could not install uv: " + uvOut + " " + UvInstaller.ManualHint);
                 } else {
-                    warnings.Add("uv is missing - the MCP server will not start. Install it with:  powershell -c \"irm https://astral.sh/uv/install.ps1 | iex\"  (or: winget install --id astral-sh.uv -e)");
+                    warnings.Add("uv is missing - the MCP server will not start. " + UvInstaller.ManualHint);
                 }
 
                 Ui.Step("pyRevit");
@@ -365,7 +364,7 @@ namespace PyRevitMcpConfigurator {
                 var full = Path.GetFullPath(options.ConfigPath);
                 // A file named .claude.json is treated as Claude Code; any other name given with
                 // --config is treated as Claude Desktop.
-                var kind = Path.GetFileName(full).Equals(".claude.json", StringComparison.OrdinalIgnoreCase)
+                var kind = Path.GetFileName(full).Equals(ConfigLocator.CodeFileName, StringComparison.OrdinalIgnoreCase)
                     ? ClaudeKind.Code : ClaudeKind.Desktop;
                 return new List<ClaudeConfigFile> { new ClaudeConfigFile(full, kind, "--config") };
             }
@@ -411,7 +410,7 @@ namespace PyRevitMcpConfigurator {
                     // These are plain text searches, not JSON parsing, so a file with broken JSON
                     // is still reported; a name found anywhere in the text counts as an entry.
                     var hasNode = text.Contains("\"mcpServers\"", StringComparison.Ordinal);
-                    var hasEntry = text.Contains("Revit Connector", StringComparison.OrdinalIgnoreCase)
+                    var hasEntry = text.Contains(Options.ServerName, StringComparison.OrdinalIgnoreCase)
                                    || text.Contains("mcp-server-for-revit-python", StringComparison.OrdinalIgnoreCase);
                     Ui.Info(hasEntry ? "already has a pyRevit MCP entry"
                         : hasNode ? "has an mcpServers node, no pyRevit entry" : "no mcpServers node yet");
