@@ -351,9 +351,9 @@ namespace PyRevitMcpConfigurator {
             Console.WriteLine();
             // A successful winget install is checked again by looking for git, because the new git
             // may not be found by this already-running process.
-            if (Winget.Install("Git.Git", out var out_))
+            if (Winget.Install("Git.Git", out var gitOut))
                 return ExtensionInstaller.IsGitInstalled(out _);
-            warnings.Add("Could not install Git: " + out_);
+            warnings.Add("Could not install Git: " + gitOut);
             return false;
         }
 

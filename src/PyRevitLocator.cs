@@ -37,10 +37,10 @@ internal static class PyRevitLocator
         yield return Path.Combine(ProgramDataRoot, "Extensions");
 
         // pyRevit-* clones next to the per-user pyRevit folder in %APPDATA%.
-        var userProfileRoot = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         // Only folders named pyRevit-* in %APPDATA% are considered; both capitalisations of the
         // extensions folder are yielded.
-        foreach (var clone in SafeDirs(userProfileRoot, "pyRevit-*"))
+        foreach (var clone in SafeDirs(appData, "pyRevit-*"))
         {
             yield return Path.Combine(clone, "extensions");
             yield return Path.Combine(clone, "Extensions");
